@@ -57,8 +57,9 @@ namespace PNFWatchService
                 _watcher.EnableRaisingEvents = true;
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logger.WriteError("Could not start watching the inbox", e);
             }
         }
 

@@ -1,0 +1,34 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Microsoft.Win32;
+
+namespace PNFWatchService.Tests
+{
+    /// <summary>
+    /// A scratch folder for each test run; its registry folder is this process's MONO_REGISTRY_PATH,
+    /// set before the first registry use so that no test writes the machine's registry.
+    /// </summary>
+    public static class Scratch
+    {
+        public static readonly string Dir = Path.Combine(Path.GetTempPath(), "pnf-tests-" + Guid.NewGuid());
+
+        static Scratch()
+        {
+            Directory.CreateDirectory(Dir);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Dir, "registry"));
+        }
+
+        public static RegistryKey LocalMachine => Registry.LocalMachine;
+
+        public static string NewFolder(string name)
+        {
+            return Directory.CreateDirectory(Path.Combine(Dir, name + "-" + Guid.NewGuid())).FullName;
+        }
+
+        public static string Stubs([CallerFilePath] string sourceFilePath = "")
+        {
+            return Path.Combine(Path.GetDirectoryName(sourceFilePath), "..", "stubs");
+        }
+    }
+}
