@@ -39,11 +39,12 @@ namespace PNFWatchService.Tests
                 File.Move(csv, Path.Combine(inbox, "hosts.csv"));
                 var log = Path.Combine(tool, "nw.log");
                 var stopwatch = Stopwatch.StartNew();
-                while (!File.Exists(log) && stopwatch.ElapsedMilliseconds < 10000)
+                var recorded = new string[0];
+                while (recorded.Length < 2 && stopwatch.ElapsedMilliseconds < 10000)
                 {
                     Thread.Sleep(100);
+                    recorded = File.Exists(log) ? File.ReadAllLines(log) : recorded;
                 }
-                var recorded = File.ReadAllLines(log);
                 Assert.StartsWith("-list:", recorded[0]);
                 Assert.EndsWith(" -script:" + Path.Combine(tool, "poweron.mescript") + " -autoexit -ignoretls", recorded[0]);
                 Assert.Equal("[{\"hostname\":\"pc1.example.org\",\"username\":\"*\",\"password\":\"\",\"transport\":\"1\"}," +

@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Microsoft.Win32;
+using Xunit;
+
+// The tests share one process's registry and environment, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PNFWatchService.Tests
 {
