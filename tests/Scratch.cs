@@ -10,8 +10,9 @@ using Xunit;
 namespace PNFWatchService.Tests
 {
     /// <summary>
-    /// A scratch folder for each test run; its registry folder is this process's MONO_REGISTRY_PATH,
-    /// set before the first registry use so that no test writes the machine's registry.
+    /// A scratch folder for each application domain of a test run; its registry folder becomes
+    /// MONO_REGISTRY_PATH before the domain's first registry use, so no test writes the machine's
+    /// registry.
     /// </summary>
     public static class Scratch
     {
