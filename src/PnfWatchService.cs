@@ -39,7 +39,7 @@ namespace PNFWatchService
                 string keyPath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\SMS\\Setup";
                 string valueName = "Installation Directory";
                 // If the value is missing, baseDir is null and Path.Combine throws; the catch
-                // below then leaves the service running without a watcher.
+                // below then logs the error and fails the start.
                 var baseDir = (string) Registry.GetValue(keyPath, valueName, null);
                 var dirToWatch = Path.Combine(baseDir, "inboxes\\WOLMGR.box\\Partners");
 
@@ -60,6 +60,7 @@ namespace PNFWatchService
             catch (Exception e)
             {
                 Logger.WriteError("Could not start watching the inbox", e);
+                throw;
             }
         }
 
@@ -79,7 +80,7 @@ namespace PNFWatchService
             string json = serializer.Serialize(fqdnsAsObject);
 
             // GetTempFileName creates a new empty file under the user temp folder each call; it is
-            // written here and passed to the tool.
+            // written here, passed to the tool and deleted once the tool exits.
             var jsonTempFile = Path.GetTempFileName();
             using (var outputFile = new StreamWriter(jsonTempFile))
             {
@@ -100,6 +101,8 @@ namespace PNFWatchService
             // Blocks the watcher's event thread until the tool exits, so a long run delays
             // handling of later files.
             meshCommanderProcess.WaitForExit();
+            meshCommanderProcess.Dispose();
+            File.Delete(jsonTempFile);
         }
 
         private string[] getFqdnFromFile(string filePath)

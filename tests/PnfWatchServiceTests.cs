@@ -57,7 +57,7 @@ namespace PNFWatchService.Tests
         }
 
         [Fact]
-        public void StartWithoutTheSiteKeyLogsTheErrorAndDoesNotThrow()
+        public void StartWithoutTheSiteKeyLogsTheErrorAndFailsTheStart()
         {
             Scratch.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\SMS", false);
             var trace = new StringWriter();
@@ -65,7 +65,7 @@ namespace PNFWatchService.Tests
             Trace.Listeners.Add(listener);
             try
             {
-                new StartableService().RunOnStart();
+                Assert.Throws<ArgumentNullException>(() => new StartableService().RunOnStart());
             }
             finally
             {
