@@ -42,7 +42,7 @@ namespace PNFWatchService
             {
                 // Warning is the level used whenever the key or value is absent or reading the
                 // registry throws.
-                _currentVerbosityLevel = VerbosityLevel.Warning;
+                _currentVerbosityLevel = _default_verbosity_level;
                 // The 32-bit registry view is opened explicitly so a 64-bit process reads the same
                 // key a 32-bit installer wrote under Wow6432Node.
                 using (var regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
@@ -53,7 +53,7 @@ namespace PNFWatchService
                         {
                             // A DWORD outside 0..4 still casts without error and falls to the
                             // default branch of GetLoggingLevelThreshold, giving Level.All.
-                            _currentVerbosityLevel = (VerbosityLevel) openSubKey.GetValue(_log_level_reg_value, VerbosityLevel.Warning);
+                            _currentVerbosityLevel = (VerbosityLevel) openSubKey.GetValue(_log_level_reg_value, _default_verbosity_level);
                         }
                     }
                 }
@@ -62,7 +62,7 @@ namespace PNFWatchService
             {
                 // Any registry failure, including a value whose type cannot be unboxed to the
                 // enum, falls back to Warning instead of failing the type initializer.
-                _currentVerbosityLevel = VerbosityLevel.Warning;
+                _currentVerbosityLevel = _default_verbosity_level;
             }
             ConfigureLogger();
         }
