@@ -103,12 +103,11 @@ namespace PNFWatchService
             };
             traceAppender.ActivateOptions();
 
-            var appenders = new IAppender[]
-                            {
-                                eventLog,
-                                traceAppender,
-                            };
-            return appenders;
+            return new IAppender[]
+                   {
+                       eventLog,
+                       traceAppender,
+                   };
         }
 
         /// <summary>
@@ -162,7 +161,6 @@ namespace PNFWatchService
         /// <returns>Instance of <see cref="string"/> representing the augmented log message to be written.</returns>
         private static string GetLogMessage(string message, string caller, string sourceFilePath, int sourceLineNumber)
         {
-            string logMsg;
             var fileName = sourceFilePath;
             if (!string.IsNullOrEmpty(fileName))
             {
@@ -172,8 +170,7 @@ namespace PNFWatchService
             }
             // Example: message "Started", caller "OnStart", line 42 gives "Started (Source:
             // OnStart, Logger.cs:42)".
-            logMsg = $"{message} (Source: {caller}, {fileName}:{sourceLineNumber})";
-            return logMsg;
+            return $"{message} (Source: {caller}, {fileName}:{sourceLineNumber})";
         }
 
         /// <summary>
@@ -190,8 +187,7 @@ namespace PNFWatchService
             [System.Runtime.CompilerServices.CallerMemberName] string memberName = "", [System.Runtime.CompilerServices.CallerFilePath] string sourceFilePath = "",
             [System.Runtime.CompilerServices.CallerLineNumber] int sourceLineNumber = 0)
         {
-            var message = msg;
-            Log.Error(GetLogMessage(message, memberName, sourceFilePath, sourceLineNumber), e);
+            Log.Error(GetLogMessage(msg, memberName, sourceFilePath, sourceLineNumber), e);
         }
 
         /// <summary>
@@ -220,8 +216,7 @@ namespace PNFWatchService
             [System.Runtime.CompilerServices.CallerMemberName] string memberName = "", [System.Runtime.CompilerServices.CallerFilePath] string sourceFilePath = "",
             [System.Runtime.CompilerServices.CallerLineNumber] int sourceLineNumber = 0)
         {
-            var message = msg;
-            Log.Warn(GetLogMessage(message, memberName, sourceFilePath, sourceLineNumber), e);
+            Log.Warn(GetLogMessage(msg, memberName, sourceFilePath, sourceLineNumber), e);
         }
 
         public static void WriteWarning(string msg, object arg1, Exception e = null,
