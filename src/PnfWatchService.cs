@@ -107,14 +107,13 @@ namespace PNFWatchService
 
         private string[] getFqdnFromFile(string filePath)
         {
-            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             // Retries every 100 ms for up to 60 seconds while the file is locked by its writer.
             while (stopwatch.ElapsedMilliseconds < 60000)
             {
                 try
                 {
-                    var fqdns = System.IO.File.ReadAllLines(filePath);
-                    return fqdns;
+                    return File.ReadAllLines(filePath);
                 }
                 catch (IOException)
                 {
