@@ -73,8 +73,8 @@ namespace PNFWatchService
             BasicConfigurator.Configure(appenders);
             // The root is opened fully so that filtering is done only by each appender's own
             // Threshold.
-            var logger = (Hierarchy) LogManager.GetRepository();
-            logger.Root.Level = Level.All;
+            var hierarchy = (Hierarchy) LogManager.GetRepository();
+            hierarchy.Root.Level = Level.All;
         }
 
         private static IAppender[] GetAppenders()
