@@ -68,7 +68,7 @@ namespace PNFWatchService
         {
             // The Created event can fire while the writer still holds the file, hence the retrying
             // read.
-            var fqdns = getFqdnFromFile(args.FullPath);
+            var fqdns = GetFqdnsFromFile(args.FullPath);
             if (fqdns == null)
             {
                 return;
@@ -105,7 +105,7 @@ namespace PNFWatchService
             File.Delete(jsonTempFile);
         }
 
-        private string[] getFqdnFromFile(string filePath)
+        private string[] GetFqdnsFromFile(string filePath)
         {
             var stopwatch = Stopwatch.StartNew();
             // Retries every 100 ms for up to 60 seconds while the file is locked by its writer.
